@@ -1,0 +1,3 @@
+namespace TellaRex;
+
+internal enum AppTag { Kbtup, Lift3D, WhatsApp, Veil, Outlook, Teams }

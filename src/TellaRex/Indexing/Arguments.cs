@@ -1,0 +1,3 @@
+namespace TellaRex;
+
+internal enum ChipKind : byte { Recent, Logos, Cat, Tag }

@@ -1,0 +1,3 @@
+namespace TellaRex;
+
+internal enum PlaceKind { Pc, Apps, OneDrive, SharedLib, Cloud, Drive, Server }

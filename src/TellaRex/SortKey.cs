@@ -1,0 +1,3 @@
+namespace TellaRex;
+
+internal enum SortKey { Modified, Created, Added, Name }

@@ -1,0 +1,8 @@
+namespace Valnovik.Common;
+
+public enum TextFlow
+{
+    Neutral,
+    LeftToRight,
+    RightToLeft,
+}
