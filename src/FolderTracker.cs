@@ -272,7 +272,7 @@ internal static class FolderTracker
         var when = items.ToDictionary(l => l.Link, l => new DateTimeOffset(l.When).ToUnixTimeMilliseconds() / 1000.0, StringComparer.OrdinalIgnoreCase);
         Explorer.Targets(items.Select(l => l.Link).ToList(), results =>
         {
-            foreach (var (link, target) in results.OrderBy(r => when[r.Link]))
+            foreach (var (link, target) in results.OrderBy(r => when[r.link]))
             {
                 if (string.IsNullOrEmpty(target)) continue;
                 var folderOf = Directory.Exists(target) ? target : Path.GetDirectoryName(target) ?? "";

@@ -232,7 +232,7 @@ internal static class IndexStore
         foreach (var p in list.Where(p => p.Cloud))
             if (Same(Path.GetDirectoryName(p.Path) ?? "", Home)) home.TopSkip.Add(Path.GetFileName(p.Path));
 
-        var systemRoot = Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\";
+        var systemRoot = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) ?? @"C:\";
         foreach (var di in SafeDrives())
         {
             try

@@ -8,9 +8,9 @@ internal sealed class SettingsForm : Form
     private readonly Label _count, _message, _hotkeyWarn;
     private bool _filling;
 
-    private float Sc => DeviceDpi / 96f;
+    private float Sc => CurrentAutoScaleDimensions.Width / 96f;
     /// <summary>A size given for a 96 DPI screen, scaled to this one.</summary>
-    private int P(double v) => (int)Math.Round(v * DeviceDpi / 96d);
+    private int P(double v) => (int)Math.Round(v * CurrentAutoScaleDimensions.Width / 96d);
 
     public SettingsForm()
     {
@@ -163,7 +163,7 @@ internal sealed class SettingsForm : Form
 
     private void AddFolder()
     {
-        using var dlg = new FolderBrowserDialog { Description = L.T("Search This Folder"), UseDescriptionForTitle = true };
+        using var dlg = new FolderBrowserDialog { Description = L.T("Search This Folder") };
         if (dlg.ShowDialog(this) == DialogResult.OK) _message.Text = IndexStore.AddFolder(dlg.SelectedPath) ?? "";
     }
 

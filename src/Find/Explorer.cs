@@ -45,7 +45,7 @@ internal static class Explorer
 
     public static bool IsExplorer(nint h)
     {
-        if (h == nint.Zero) return false;
+        if (h == 0) return false;
         var sb = new StringBuilder(64);
         GetClassName(h, sb, sb.Capacity);
         return sb.ToString() == "CabinetWClass";
@@ -66,7 +66,7 @@ internal static class Explorer
             {
                 if (!((string)w.FullName).EndsWith("explorer.exe", StringComparison.OrdinalIgnoreCase))
                     continue;
-                if ((long)w.HWND == hwnd.ToInt64()) return w;
+                if ((long)w.HWND == (long)hwnd) return w;
             }
             catch { }
         }
@@ -122,7 +122,7 @@ internal static class Explorer
     /// <summary>Leva a janela do Explorer a pasta da busca.</summary>
     public static void Go(string path, nint hwnd)
     {
-        if (hwnd == nint.Zero || !IsWindow(hwnd))
+        if (hwnd == 0 || !IsWindow(hwnd))
         {
             NewWindow(path);
             return;
@@ -155,7 +155,7 @@ internal static class Explorer
     /// <summary>Mostra o alvo selecionado. Sem Explorer aberto, um novo janela.</summary>
     public static void Reveal(string path, nint hwnd)
     {
-        if (hwnd == nint.Zero || !IsWindow(hwnd))
+        if (hwnd == 0 || !IsWindow(hwnd))
         {
             RevealNew(path);
             return;

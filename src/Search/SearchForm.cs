@@ -124,9 +124,9 @@ internal sealed class SearchModel
         var rows = new List<NavRow>();
         if (IsHome)
         {
-            foreach (var f in FolderTracker.PinnedStats) rows.Add(new NavRow("pin:" + f.Path, null, folder: f));
-            foreach (var f in FolderTracker.Frequent) rows.Add(new NavRow("freq:" + f.Path, null, folder: f));
-            foreach (var f in FolderTracker.Recent) rows.Add(new NavRow("rec:" + f.Path, null, folder: f));
+            foreach (var f in FolderTracker.PinnedStats) rows.Add(new NavRow("pin:" + f.Path, null, Folder: f));
+            foreach (var f in FolderTracker.Frequent) rows.Add(new NavRow("freq:" + f.Path, null, Folder: f));
+            foreach (var f in FolderTracker.Recent) rows.Add(new NavRow("rec:" + f.Path, null, Folder: f));
         }
         else
         {
@@ -134,7 +134,7 @@ internal sealed class SearchModel
             {
                 foreach (var it in s.Items) rows.Add(new NavRow(it.Id, it));
                 if (s.Total > s.Items.Count && !Result.Expanded)
-                    rows.Add(new NavRow("all:" + s.Id, null, showAll: s.Chip));
+                    rows.Add(new NavRow("all:" + s.Id, null, ShowAll: s.Chip));
             }
         }
         NavRows = rows;
@@ -218,7 +218,7 @@ internal sealed class SearchModel
         if (scope == "all" || scope == "explorer") return RootFilter.Everything;
         switch (scope)
         {
-            case "pc": return l.Kind is PlaceKind.Folders or PlaceKind.System ? RootFilter.Everything : null;
+            case "pc": return l.Kind is PlaceKind.Pc or PlaceKind.Apps ? RootFilter.Everything : null;
             case "servers":
                 // Connected network locations only.
                 return l.Network && l.Connected ? RootFilter.Everything : null;
@@ -409,7 +409,7 @@ internal sealed class SearchModel
     public void GoTo(string path, bool newWindow)
     {
         if (!Directory.Exists(path)) { Flash(L.T("That folder isn't available - its drive may not be connected.")); return; }
-        var explorer = newWindow ? nint.Zero : ExplorerWindow;
+        var explorer = newWindow ? 0 : ExplorerWindow;
         Panel!.HidePanel();
         FolderTracker.Record(path);
         Explorer.Go(path, explorer);
@@ -457,7 +457,7 @@ internal sealed class SearchModel
     {
         ExplorerWindow = explorer;
         Notice = null;
-        if (explorer == nint.Zero)
+        if (explorer == 0)
         {
             ExplorerFolder = null;
             if (Scope == "explorer") Scope = Prefs.S.Scope ?? "all";

@@ -37,7 +37,7 @@ public sealed class SingleInstance : IDisposable
     // `show` defaults to restoring the form; `quit` defaults to ending the application.
     public void BringForwardOnRequest(Form form, Action? show = null, Action? quit = null)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_disposed) throw new ObjectDisposedException(nameof(SingleInstance));
         _showWait?.Unregister(null);
         _quitWait?.Unregister(null);
         _showWait = ThreadPool.RegisterWaitForSingleObject(_show, (_, _) => OnUi(form, show ?? (() => Restore(form))), null, Timeout.Infinite, false);

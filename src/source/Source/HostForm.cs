@@ -106,7 +106,7 @@ internal sealed class HostForm : Form
     {
         if (hwnd == IntPtr.Zero) return;
         GetWindowThreadProcessId(hwnd, out uint pid);
-        if ((int)pid == Environment.ProcessId)
+        if ((int)pid == System.Diagnostics.Process.GetCurrentProcess().Id)
         {
             // Our own windows never count as Explorer.
             HotKeys.UpdateExplorerKey(false);

@@ -39,7 +39,7 @@ internal sealed class RootIndex
         IgnoreInaccessible = true,
         RecurseSubdirectories = false,
         ReturnSpecialDirectories = false,
-        AttributesToSkip = FileAttributes.None    // hidden and system are filtered below
+        AttributesToSkip = 0    // hidden and system are filtered below
     };
 
     public readonly string Path;
@@ -277,8 +277,8 @@ internal sealed class RootIndex
 
     /// previous: path -> date added from the last index, so rebuilding this location does not
     /// restamp every result as new.
-    public static RootIndex Scan(RootIndex shape, Dictionary<string, double>? previous,
-        Func<bool>? cancelled, Action<int>? progress)
+    public static RootIndex Scan(RootIndex shape, Dictionary<string, double>? previous = null,
+        Func<bool>? cancelled = null, Action<int>? progress = null)
     {
         var idx = new RootIndex(shape.Path) { TopSkip = shape.TopSkip, DriveRoot = shape.DriveRoot, Cloud = shape.Cloud };
         double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
