@@ -225,17 +225,17 @@ internal static class FolderTracker
     {
         var root = IndexStore.Locations
             .Where(l => l.Kind != PlaceKind.Apps && (IndexStore.Same(l.Path, path)
-                || path.StartsWith(l.Path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
+                || path.StartsWith(l.Path.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             .OrderByDescending(l => l.Path.Length).FirstOrDefault();
         var parts = new List<string>();
         if (root != null)
         {
             parts.Add(root.Name);
             var rest = path.Length > root.Path.TrimEnd('\\').Length ? path[(root.Path.TrimEnd('\\').Length + 1)..] : "";
-            if (rest.Length > 0) parts.AddRange(rest.Split('\\', StringSplitOptions.RemoveEmptyEntries));
+            if (rest.Length > 0) parts.AddRange(rest.Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar], StringSplitOptions.RemoveEmptyEntries));
             else return "";   // the root itself — nothing to add
         }
-        else parts.AddRange(path.Split('\\', StringSplitOptions.RemoveEmptyEntries));
+        else parts.AddRange(path.Split([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar], StringSplitOptions.RemoveEmptyEntries));
         return string.Join(" › ", parts.Take(parts.Count - 1));  // drop the last — that's the name shown
     }
 

@@ -406,7 +406,7 @@ internal static class IndexStore
         if (path.Length <= 2) path += '\\';
         if (Prefs.S.Roots.Any(c => Same(c.Path, path))) return L.T("That folder is already in the list.");
         var covered = Prefs.S.Roots.FirstOrDefault(c => c.Enabled && c.Path != AppsPath &&
-            path.StartsWith(c.Path.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase));
+            path.StartsWith(c.Path.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
         if (covered is not null) return L.F("It is already searched as part of {0}.", DisplayName(covered.Path));
         Prefs.S.Roots.Add(new RootConfig { Path = path, Enabled = true, Manual = true });
         Prefs.Save();
@@ -617,7 +617,7 @@ internal static class IndexStore
     {
         var r = root.TrimEnd('\\');
         var f = folder.TrimEnd('\\');
-        var rel = f.Length <= r.Length ? "" : f[(r.Length + 1)..];
+        var rel = f.Length <= r.Length ? "" : f[(r.Length + 1)..].Replace(Path.DirectorySeparatorChar, '\\');
         Events.Enqueue((root, rel, deep));
         _eventTimer ??= new System.Threading.Timer(_ => ProcessEvents(), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         _eventTimer.Change(1500, System.Threading.Timeout.Infinite);

@@ -30,12 +30,12 @@ internal static class Search
     {
         double[] sc = new double[r.Dirs.Count];
         bool any = false;
-        string pfx = r.Path.EndsWith('\\') ? r.Path : r.Path + "\\";
+        string pfx = r.Path.EndsWith(Path.DirectorySeparatorChar) ? r.Path : r.Path + Path.DirectorySeparatorChar;
         foreach (var (f, v) in visited)
         {
             // a folder only counts if it lies under this root and is indexed.
             if (!f.StartsWith(pfx, StringComparison.OrdinalIgnoreCase)) continue;
-            if (!r.DirId.TryGetValue(f.Substring(pfx.Length), out int k)) continue;
+            if (!r.DirId.TryGetValue(f.Substring(pfx.Length).Replace(Path.DirectorySeparatorChar, '\\'), out int k)) continue;
             sc[k] = Math.Max(sc[k], v);
             any = true;
         }

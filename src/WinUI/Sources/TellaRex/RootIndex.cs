@@ -87,7 +87,7 @@ internal sealed class RootIndex
 
     // MARK: - paths
 
-    public string Absolute(string rel) => rel.Length == 0 ? Path : System.IO.Path.Join(Path, rel);
+    public string Absolute(string rel) => rel.Length == 0 ? Path : System.IO.Path.Join(Path, rel.Replace('\\', System.IO.Path.DirectorySeparatorChar));
 
     public string RelPath(int i)
     {
