@@ -48,7 +48,7 @@ static class SelfTest
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.FillEllipse( System.Drawing.Brushes.White, 200, 90, 240, 240 );
         }
-        img.Save( path, path.EndsWith( ".png" ) ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg );
+        img.Save( path.Replace( '\\', System.IO.Path.DirectorySeparatorChar ), path.EndsWith( ".png" ) ? System.Drawing.Imaging.ImageFormat.Png : System.Drawing.Imaging.ImageFormat.Jpeg );
     }
 
     /// Searches through the store's own path and waits for the answer the way a caller does,
@@ -226,7 +226,7 @@ static class SelfTest
         await Shot( panel, "panel-ar-arabic-name" );
         L.Init( "en" );
         panel.ApplyLanguage();
-        m.Query = ""; m.SetChips( Chip.Of( Category.Raster ) ); await Wait( () => m.Result.Total > 0, 5000 );
+        m.Query = ""; m.SetChips( Chip.Of( Category.Raster ) ); await Wait( () => m.Result.Browse, 5000 );
         await Shot( panel, "panel-en-raster-chip" );
         Check( m.Result.Sections.All( s => s.Cat == Category.Raster ), "Raster chip with nothing typed lists pictures only" );
         m.ClearChips();
