@@ -88,6 +88,7 @@ internal sealed class SearchPanel : Form
     /// <summary>Prepares the model for the window the user came from (an Explorer window or 0) and shows the panel.</summary>
     public void ShowPanel(nint explorer)
     {
+        ApplyLanguage();
         M.Prepare(explorer);
         var scr = Screen.FromPoint(Cursor.Position).WorkingArea;
         Location = new Point(scr.Left + (scr.Width - Width) / 2, scr.Top + scr.Height / 6);
