@@ -22,7 +22,10 @@ public static class ValnovikApp
         if (instance is null) return 0;
         var form = create();
         instance.BringForwardOnRequest(form, () => activate(form));
-        Application.Run(form);
+        // The loop has no main form: a tray program's window is never shown, so it never loads,
+        // and Mono ticks a Forms timer only while the main form has loaded or there is none.
+        form.Show();
+        Application.Run(new ApplicationContext());
         return Environment.ExitCode;
     }
 }
