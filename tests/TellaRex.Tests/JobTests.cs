@@ -138,10 +138,11 @@ public class JobTests(App app)
     {
         try
         {
-            app.On(() => FolderTracker.Record(App.At("Reports")));
-            var r = app.Search("2026");
+            app.On(() => FolderTracker.Record(App.At("Brand/Logos")));
+            var r = app.Search("logo");
             Assert.Null(r.Sections[0].Cat);
-            Assert.All(r.Sections[0].Items, i => Assert.Equal(App.At("Reports"), i.Folder));
+            Assert.Equal(["Company Logo.svg", "Logo Dark.png", "Logos"], r.Sections[0].Items.Select(i => i.Name).OrderBy(n => n));
+            Assert.Equal(App.At("Brand/Logos/Company Logo.svg"), r.Sections[0].Items.Single(i => i.Copies.Count == 1).Path);
         }
         finally { app.On(FolderTracker.ClearHistory); }
     }

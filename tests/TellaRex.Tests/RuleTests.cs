@@ -192,9 +192,9 @@ public class RuleTests(App app)
         }
         finally { app.On(() => { FolderTracker.Unpin(pin); FolderTracker.ClearHistory(); }); }
 
-        var idx = App.Scanned("f/a.txt", "b.txt");
+        var idx = App.Scanned("f/g/a.txt", "b.txt");
         SearchResult With(double score) => Run(new SearchRequest { Query = ParsedQuery.Parse("txt"),
-            FolderScores = new() { [Path.Combine(idx.Path, "f")] = (1, score) } }, idx);
+            FolderScores = new() { [Path.Combine(idx.Path, "f", "g")] = (1, score) } }, idx);
         Assert.Null(With(0.5).Sections[0].Cat);
         Assert.All(With(0.01).Sections, s => Assert.NotNull(s.Cat));
     }
