@@ -15,6 +15,7 @@ internal sealed class SearchPanel : Form
     readonly Button _scope, _sort;
     readonly ListBox _list;
     readonly Label _footer;
+    readonly FlowLayoutPanel _bar;
     readonly ContextMenuStrip _scopeMenu = Look.Menu(), _sortMenu = Look.Menu(), _rowMenu = Look.Menu();
     readonly Dictionary<string, string> _heads = new();
     List<Chip> _shownChips = new();
@@ -49,8 +50,8 @@ internal sealed class SearchPanel : Form
         _scope.Click += (_, _) => ShowScopeMenu();
         _sort = new Button { AutoSize = true };
         _sort.Click += (_, _) => ShowSortMenu();
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new(0, 8, 0, 8) };
-        bar.Controls.AddRange([_chips, _scope, _sort]);
+        _bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new(0, 8, 0, 8) };
+        _bar.Controls.AddRange([_chips, _scope, _sort]);
 
         _list = new ListBox { Dock = DockStyle.Fill, DrawMode = DrawMode.OwnerDrawVariable, IntegralHeight = false, BorderStyle = BorderStyle.None };
         _list.MeasureItem += (_, e) => e.ItemHeight = RowH + (Head(e.Index) != null ? HeadH : 0);
@@ -76,7 +77,7 @@ internal sealed class SearchPanel : Form
         };
 
         _footer = new Label { Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.MiddleLeft };
-        Controls.AddRange([_list, _footer, bar, _box]);
+        Controls.AddRange([_list, _footer, _bar, _box]);
 
         M.Changed += Fill;
         M.ScrollToSelection += Fill;
@@ -109,6 +110,8 @@ internal sealed class SearchPanel : Form
         Text = L.T("Search files and folders");
         RightToLeft = L.Ar ? RightToLeft.Yes : RightToLeft.No;
         RightToLeftLayout = L.Ar;
+        _bar.FlowDirection = L.Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        _footer.TextAlign = L.Ar ? ContentAlignment.MiddleRight : ContentAlignment.MiddleLeft;
         foreach (var m in new[] { _scopeMenu, _sortMenu, _rowMenu }) m.RightToLeft = RightToLeft;
         Look.Style(this);
         _list.BackColor = Look.Back;
@@ -240,8 +243,9 @@ internal sealed class SearchPanel : Form
         }
 
         int top = b.Top + (b.Height - Icon32) / 2;
-        var icon = path == null ? null : Shell.Cached(path, Icon32, false);
-        if (path != null && !Shell.IsCached(path, Icon32, false)) Shell.Request(_list, path, Icon32, false, _list.Invalidate);
+        bool thumb = Cat.WantsThumb(cat);
+        var icon = path == null ? null : Shell.Cached(path, Icon32, thumb);
+        if (path != null && !Shell.IsCached(path, Icon32, thumb)) Shell.Request(_list, path, Icon32, thumb, _list.Invalidate);
         if (icon != null) g.DrawImage(icon, At(10, top, Icon32, Icon32));
         else if (path != null)
             using (var tile = new SolidBrush(Cat.Color(cat))) g.FillRectangle(tile, At(14, top + 4, Icon32 - 8, Icon32 - 8));
