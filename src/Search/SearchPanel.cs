@@ -71,7 +71,7 @@ internal sealed class SearchPanel : Form
         _list.MouseMove += (_, e) =>
         {
             var drag = SystemInformation.DragSize;
-            if (e.Button == MouseButtons.Left && M.Selected?.Item is { IsApp: false } it &&
+            if (e.Button == MouseButtons.Left && _list.IndexFromPoint(_down) >= 0 && M.Selected?.Item is { IsApp: false } it &&
                 (Math.Abs(e.X - _down.X) > drag.Width || Math.Abs(e.Y - _down.Y) > drag.Height))
                 Shell.DragOut(_list, it.Path);
         };
