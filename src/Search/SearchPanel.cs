@@ -80,9 +80,9 @@ internal sealed class SearchPanel : Form
         Controls.AddRange([_list, _footer, _bar, _box]);
 
         M.Changed += Fill;
-        M.ScrollToSelection += Fill;
+        M.ScrollToSelection += ShowSelection;
         M.FocusField += FocusField;
-        Disposed += (_, _) => { M.Changed -= Fill; M.ScrollToSelection -= Fill; M.FocusField -= FocusField; };
+        Disposed += (_, _) => { M.Changed -= Fill; M.ScrollToSelection -= ShowSelection; M.FocusField -= FocusField; };
         ApplyLanguage();
     }
 
@@ -172,12 +172,21 @@ internal sealed class SearchPanel : Form
             foreach (var r in M.NavRows) _list.Items.Add(r);
             _list.EndUpdate();
         }
-        _list.SelectedIndex = M.NavRows.FindIndex(r => r.Id == M.SelectedId);
+        ShowSelection();
         _list.Invalidate();
 
         _footer.Text = M.Notice ?? (M.Searching ? L.T("Searching…")
             : M.IsHome ? "" : M.Result.Total == 0 ? L.T("No results") : L.Count(M.Result.Total, "1 result", "{0} results"));
         _filling = false;
+    }
+
+    /// <summary>Selects (and so scrolls to) the model's selected row.</summary>
+    void ShowSelection()
+    {
+        bool was = _filling;
+        _filling = true;
+        _list.SelectedIndex = M.NavRows.FindIndex(r => r.Id == M.SelectedId);
+        _filling = was;
     }
 
     string? Head(int index) =>
