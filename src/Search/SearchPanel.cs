@@ -167,6 +167,7 @@ internal sealed class SearchPanel : Form
             }
             foreach (var s in M.Result.Sections.Where(s => s.Items.Count > 0))
                 _heads[s.Items[0].Id] = s.Cat is { } cat ? Cat.Title(cat) : L.T("Recent folders");
+            _list.Refresh();    // forgets the heights measured under the heads before: Mono keeps them per item, equal by value
             _list.BeginUpdate();
             _list.Items.Clear();
             foreach (var r in M.NavRows) _list.Items.Add(r);
