@@ -176,8 +176,10 @@ internal sealed class SearchPanel : Form
         ShowSelection();
         _list.Invalidate();
 
+        // Result.Total counts the matches before a filter narrows them; the sections hold what it leaves.
+        int shown = M.Chips.Count == 0 ? M.Result.Total : M.Result.Sections.Sum(s => s.Total);
         _footer.Text = M.Notice ?? (M.Searching ? L.T("Searching…")
-            : M.IsHome ? "" : M.Result.Total == 0 ? L.T("No results") : L.Count(M.Result.Total, "1 result", "{0} results"));
+            : M.IsHome ? "" : shown == 0 ? L.T("No results") : L.Count(shown, "1 result", "{0} results"));
         _filling = false;
     }
 
