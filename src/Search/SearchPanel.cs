@@ -101,6 +101,7 @@ internal sealed class SearchPanel : Form
     public void HidePanel()
     {
         QuickLook.CloseIt();
+        _chips.DroppedDown = false;     // Mono leaves an open list behind a hidden window, and falls over on the next click
         Hide();
     }
 
