@@ -12,6 +12,8 @@ public class JobTests(App app)
 
     static object? Call(object target, string method, params object?[] args) =>
         target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.Invoke(target, args);
+    static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
 
     void Send(int msg, int wParam) => app.On(() =>
     {
@@ -75,6 +77,11 @@ public class JobTests(App app)
         Assert.True(r.Browse);
         Assert.Equal(3, r.Total);
         Assert.All(r.Sections, s => Assert.Equal(Category.Raster, s.Cat));
+        app.Search("report");
+        app.Next(() => M.SetChips(Chip.Of(Category.Pdf)));      // the footer counts what the filter leaves
+        Assert.Equal("1 result", app.On(() => Field<Label>(Panel, "_footer").Text));
+        var chips = Field<ComboBox>(Panel, "_chips");       // Escape with the list open closes both
+        Assert.False(app.On(() => { chips.DroppedDown = true; Call(Panel, "ProcessCmdKey", new Message(), Keys.Escape); return chips.DroppedDown; }));
         app.On(() => M.ClearChips());
     }
 
@@ -127,6 +134,8 @@ public class JobTests(App app)
             Assert.Equal(["pin:" + a, "pin:" + b, "rec:" + c], app.On(() => M.NavRows.Select(r => r.Id).ToList()));
             app.On(() => { FolderTracker.MovePin(b, -1); FolderTracker.Hide(c); });
             Assert.Equal(["pin:" + b, "pin:" + a], app.On(() => M.NavRows.Select(r => r.Id).ToList()));
+            var list = Field<ListBox>(Panel, "_list");      // the "Pinned" head moved up with b
+            Assert.True(app.On(() => list.GetItemHeight(0) > list.GetItemHeight(1)));
             app.On(() => { M.GoTo(c, false); FolderTracker.ClearHistory(); });
             Assert.Empty(FolderTracker.Recent);
         }
