@@ -53,7 +53,8 @@ internal sealed class SearchPanel : Form
         _bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new(0, 8, 0, 8) };
         _bar.Controls.AddRange([_chips, _scope, _sort]);
 
-        _list = new ListBox { Dock = DockStyle.Fill, DrawMode = DrawMode.OwnerDrawVariable, IntegralHeight = false, BorderStyle = BorderStyle.None };
+        // ItemHeight, the tallest row: Mono scrolls a selected row into view by counting rows of that height.
+        _list = new ListBox { Dock = DockStyle.Fill, DrawMode = DrawMode.OwnerDrawVariable, IntegralHeight = false, BorderStyle = BorderStyle.None, ItemHeight = RowH + HeadH };
         _list.MeasureItem += (_, e) => e.ItemHeight = RowH + (Head(e.Index) != null ? HeadH : 0);
         _list.DrawItem += DrawRow;
         _list.SelectedIndexChanged += (_, _) =>
