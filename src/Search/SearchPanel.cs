@@ -211,7 +211,7 @@ internal sealed class SearchPanel : Form
             x += 16;
         }
         TextRenderer.DrawText(e.Graphics, text, _chips.Font, new Rectangle(x, e.Bounds.Y, e.Bounds.Right - x, e.Bounds.Height),
-            (e.State & DrawItemState.Selected) != 0 ? SystemColors.HighlightText : Look.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            (e.State & DrawItemState.Selected) != 0 ? SystemColors.HighlightText : Look.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 
     void DrawRow(object? sender, DrawItemEventArgs e)
