@@ -167,6 +167,9 @@ public class JobTests(App app)
             Assert.True(app.On(() => QuickLook.IsOpen));
             app.On(() => Call(Application.OpenForms.OfType<QuickLook>().Single(), "ProcessCmdKey", new Message(), Keys.Down));
             Assert.NotEqual(first, M.SelectedId);
+            var list = Field<ListBox>(Panel, "_list");      // in a short window the list scrolls down to the last row
+            app.On(() => { Panel.Height = 240; while (list.SelectedIndex < list.Items.Count - 1) Call(Panel, "ProcessCmdKey", new Message(), Keys.Down); });
+            Assert.True(app.On(() => list.GetItemRectangle(list.SelectedIndex).Bottom <= list.ClientSize.Height));
         }
         finally { app.On(QuickLook.CloseIt); }
     }
