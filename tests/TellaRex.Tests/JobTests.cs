@@ -160,7 +160,7 @@ public class JobTests(App app)
     public void QuickLook_PreviewsAndDownMovesOn()
     {
         app.Search("2026");
-        var first = M.SelectedId;
+        var (first, height) = (M.SelectedId, Panel.Height);
         app.On(() => QuickLook.Toggle(M.SelectedPath!, Panel));
         try
         {
@@ -171,7 +171,7 @@ public class JobTests(App app)
             app.On(() => { Panel.Height = 240; while (list.SelectedIndex < list.Items.Count - 1) Call(Panel, "ProcessCmdKey", new Message(), Keys.Down); });
             Assert.True(app.On(() => list.GetItemRectangle(list.SelectedIndex).Bottom <= list.ClientSize.Height));
         }
-        finally { app.On(QuickLook.CloseIt); }
+        finally { app.On(() => { QuickLook.CloseIt(); Panel.Height = height; }); }
     }
 
     [Fact] // job 13
