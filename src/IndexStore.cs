@@ -359,7 +359,7 @@ internal static class IndexStore
             Kind = PlaceKind.Pc,
             // \\host alone is not something Directory.Exists answers about;
             // only a share underneath it is a real root.
-            Connected = !p.StartsWith(@"\\") && p.Length > 3 && Directory.Exists(p)
+            Connected = !(p.StartsWith(@"\\") && p.TrimEnd('\\').IndexOf('\\', 2) < 0) && p.Length > 3 && Directory.Exists(p)
         };
         if (p.Length <= 3) { pl.Kind = PlaceKind.Drive; pl.DriveRoot = true; pl.Name = p.TrimEnd('\\'); }
         if (p.StartsWith(@"\\")) { pl.Kind = PlaceKind.Server; pl.Network = true; }

@@ -162,7 +162,7 @@ public class RuleTests(App app)
     }
 
     [Fact]
-    public void Discover_FindsHomeAndApps_AndLeavesTheSystemDriveOut()
+    public void Discover_FindsHomeAndApps_AndLeavesTheSystemDriveOut_AShareAddedByHandIsConnected()
     {
         var fixedRoots = IndexStore.FixedRoots;
         IndexStore.FixedRoots = null;
@@ -172,6 +172,15 @@ public class RuleTests(App app)
             var paths = found.Cast<object>().Select(p => (string)p.GetType().GetField("Path")!.GetValue(p)!).ToList();
             Assert.Equal([Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), IndexStore.AppsPath], paths.Take(2));
             Assert.DoesNotContain(Path.GetPathRoot(Environment.CurrentDirectory), paths);
+            // a configured root that discovery does not report: with MONO_IOMAP, \\tmp\… is the folder /tmp/…
+            var share = @"\\" + App.Root.TrimStart('/').Replace('/', '\\');
+            bool Connected(string path)
+            {
+                var p = typeof(IndexStore).GetMethod("Remembered", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [new RootConfig { Path = path }])!;
+                return (bool)p.GetType().GetField("Connected")!.GetValue(p)!;
+            }
+            Assert.True(Connected(share));
+            Assert.False(Connected(@"\\" + App.Root.Split('/')[1]));     // \\host alone is no root
         }
         finally { IndexStore.FixedRoots = fixedRoots; }
     }
