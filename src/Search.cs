@@ -96,9 +96,12 @@ internal static class Search
                 if (string.Equals(sc, root, StringComparison.OrdinalIgnoreCase) || sc.StartsWith(root + '\\', StringComparison.OrdinalIgnoreCase))
                 {
                     var rel = sc.Length == root.Length ? "" : sc[(root.Length + 1)..];
-                    if (rel.Length > 0)      // keep this root's subtree rows only
+                    if (rel.Length > 0)      // keep this root's subtree rows only; its root-level entries lie outside
+                    {
                         allowed = Enumerable.Select(r.Dirs, d =>
                             string.Equals(d, rel, StringComparison.OrdinalIgnoreCase) || d.StartsWith(rel + '\\', StringComparison.OrdinalIgnoreCase)).ToArray();
+                        pick = null;
+                    }
                     // else the scoped subtree is the root itself → every row of this root passes; leave allowed null
                 }
                 else if (!root.StartsWith(sc + '\\', StringComparison.OrdinalIgnoreCase))

@@ -108,11 +108,12 @@ public class RuleTests(App app)
         Assert.Same(RootFilter.Everything, SearchModel.Filter("cloud:Box", new LocationInfo { Kind = PlaceKind.Cloud, Provider = "Box" }));
 
         var idx = App.Scanned("Team - Docs/a.txt", "Mine/a.txt", "a.txt");
-        List<string> With(RootFilter rf) =>
-            [.. App.Items(Run(new SearchRequest { Query = ParsedQuery.Parse("a.txt"), Roots = new() { [idx.Path] = rf } }, idx)).Select(i => i.Crumbs)];
+        List<string> With(RootFilter rf, string? scope = null) =>
+            [.. App.Items(Run(new SearchRequest { Query = ParsedQuery.Parse("a.txt"), Roots = new() { [idx.Path] = rf }, Scope = scope }, idx)).Select(i => i.Crumbs)];
         string top = idx.Path;        // no display name given: the place shows as its path
         Assert.Equal([top + " › Team - Docs"], With(RootFilter.Only(["Team - Docs"])));
         Assert.Equal([top, top + " › Mine"], With(RootFilter.Except(["Team - Docs"])).OrderBy(x => x));
+        Assert.Equal([top + " › Mine"], With(RootFilter.Except(["Team - Docs"]), top + "\\Mine"));     // a folder scope inside the slice
     }
 
     [Fact]
