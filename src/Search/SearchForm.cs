@@ -111,7 +111,8 @@ internal sealed class SearchModel
         }
         IndexStore.Search(request, res =>
         {
-            if (_running == serial) { _running = null; Searching = false; }
+            if (_running != serial) return;      // a newer query, or none, has taken its place
+            _running = null; Searching = false;
             Result = res;
             RebuildNav(resetSelection);
         });

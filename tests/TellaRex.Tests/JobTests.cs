@@ -64,6 +64,10 @@ public class JobTests(App app)
         Assert.Equal([Category.Vector, Category.Raster, Category.Folder], r.Sections.Select(s => s.Cat));
         Assert.Single(r.Sections[0].Items[0].Copies);
         Assert.All(App.Items(app.Search("report pdf")), i => Assert.Equal(Category.Pdf, i.Cat));
+        // the box is cleared while "budget" is still searching: its late answer is not shown
+        app.On(() => { M.Query = "budget"; Call(M, "Run", true); M.Query = ""; Call(M, "Run", true); Field<System.Windows.Forms.Timer>(M, "_timer").Stop(); });
+        Thread.Sleep(1000);
+        Assert.Equal(0, app.On(() => M.Result.Total));
     }
 
     [Fact] // job 6
