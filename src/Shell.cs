@@ -61,7 +61,7 @@ internal static class Shell
             {
                 foreach (var (p, size, thumb, target, cb) in Queue.GetConsumingEnumerable())
                 {
-                    if (target.IsDisposed) continue;
+                    if (target.IsDisposed) { Asked.TryRemove(Key(p, size, thumb), out _); continue; }
                     Icon(p, size, thumb);                           // the fetch; caches the bitmap
                     Asked.TryRemove(Key(p, size, thumb), out _);
                     try { if (!target.IsDisposed && target.IsHandleCreated) target.BeginInvoke(cb); }

@@ -68,6 +68,13 @@ public class JobTests(App app)
         app.On(() => { M.Query = "budget"; Call(M, "Run", true); M.Query = ""; Call(M, "Run", true); Field<System.Windows.Forms.Timer>(M, "_timer").Stop(); });
         Thread.Sleep(1000);
         Assert.Equal(0, app.On(() => M.Result.Total));
+        // a row's icon asked for by a list that has since gone away still comes for the next list
+        var (gone, notes) = (new ListBox(), App.At("Reports/Report notes.txt"));
+        gone.Dispose();
+        Shell.Request(gone, notes, 21, false, () => { });
+        Thread.Sleep(500);
+        app.On(() => Shell.Request(Field<ListBox>(Panel, "_list"), notes, 21, false, () => { }));
+        Assert.True(app.Until(() => Shell.IsCached(notes, 21, false), 3000));
     }
 
     [Fact] // job 6
