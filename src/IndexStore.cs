@@ -648,10 +648,10 @@ internal static class IndexStore
                     continue;
                 }
                 if (!Roots.TryGetValue(root, out var idx)) continue;
-                if (changed.Any(kv => kv.Value && idx.FolderCount(kv.Key) > 100))
+                if (changed.Any(kv => kv.Value && idx.FolderCount(kv.Key) > 100) &&
+                    !(LastOverflow.TryGetValue(root, out var last) && (DateTime.UtcNow - last).TotalMinutes <= 10))
                 {
-                    // A whole large subtree changed: the root is rescanned, at most every ten minutes.
-                    if (LastOverflow.TryGetValue(root, out var last) && (DateTime.UtcNow - last).TotalMinutes <= 10) continue;
+                    // A whole large subtree changed: the root is rescanned, at most every ten minutes; in between, refreshed below.
                     LastOverflow[root] = DateTime.UtcNow;
                     tooMany.Add(root);
                 }

@@ -55,6 +55,33 @@ public class JobTests(App app)
         Assert.True(app.Until(() => M.Result.Total == 1 && M.Result.Sections[0].Items[0].Path == file, 8000));
         File.Delete(file);
         Assert.True(app.Until(() => M.Result.Total == 0, 8000));
+
+        // the watchers overflow (the whole place again) soon after the last rescan an overflow forced
+        const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
+        var watchers = ((Dictionary<string, List<FileSystemWatcher>>)typeof(IndexStore).GetField("Watchers", Hidden)!.GetValue(null)!)[App.Root];
+        var lastOverflow = (Dictionary<string, DateTime>)typeof(IndexStore).GetField("LastOverflow", Hidden)!.GetValue(null)!;
+        void Overflow() => typeof(IndexStore).GetMethod("Enqueue", Hidden)!.Invoke(null, [App.Root, App.Root, true]);
+        int before = app.On(() => IndexStore.TotalItems);
+        try
+        {
+            watchers.ForEach(w => w.EnableRaisingEvents = false);     // only the overflows tell of what follows
+            for (int i = 0; i < 101; i++) Directory.CreateDirectory(App.At($"Bulk/Box {i}"));
+            Overflow();
+            Assert.True(app.Until(() => IndexStore.TotalItems == before + 102, 8000));
+            lock (IndexStore.Lock) lastOverflow[App.Root] = DateTime.UtcNow;
+            File.WriteAllText(file, "z");
+            Overflow();
+            Assert.True(app.Until(() => IndexStore.TotalItems == before + 103, 8000));
+        }
+        finally
+        {
+            lock (IndexStore.Lock) lastOverflow.Remove(App.Root);
+            Directory.Delete(App.At("Bulk"), true);
+            File.Delete(file);
+            Overflow();     // a rescan now
+            app.Until(() => IndexStore.TotalItems == before, 8000);
+            watchers.ForEach(w => w.EnableRaisingEvents = true);
+        }
     }
 
     [Fact] // job 5
