@@ -18,7 +18,7 @@ internal sealed class SearchPanel : Form
     readonly FlowLayoutPanel _bar;
     readonly ContextMenuStrip _scopeMenu = Look.Menu(), _sortMenu = Look.Menu(), _rowMenu = Look.Menu();
     readonly Dictionary<string, string> _heads = new();
-    List<Chip> _shownChips = new();
+    List<Chip>? _shownChips;     // null until the list is filled
     List<NavRow>? _shownRows;
     bool _filling;
     Point _down;
@@ -119,7 +119,7 @@ internal sealed class SearchPanel : Form
         _list.BackColor = Look.Back;
         _footer.ForeColor = Look.Dim;
         _shownRows = null;
-        _shownChips = new();
+        _shownChips = null;
         Fill();
     }
 
@@ -145,7 +145,7 @@ internal sealed class SearchPanel : Form
         if (_box.Text != M.Query) { _box.Text = M.Query; _box.SelectionStart = _box.Text.Length; }
 
         var chips = M.AvailableChips;
-        if (!chips.SequenceEqual(_shownChips))
+        if (_shownChips is null || !chips.SequenceEqual(_shownChips))
         {
             _shownChips = chips;
             _chips.Items.Clear();
