@@ -101,11 +101,11 @@ internal sealed class PreviewHost : Control
             {
                 // STGM_READ | STGM_SHARE_DENY_WRITE
                 if (SHCreateStreamOnFileEx(path, 32u, 0, false, IntPtr.Zero, out IStream stream) != 0)
-                    return false;
+                { Marshal.FinalReleaseComObject(obj); return false; }
                 _stream = stream;
                 s.Initialize(stream, 0);
             }
-            else return false;
+            else { Marshal.FinalReleaseComObject(obj); return false; }
 
             _handler = (IPreviewHandler)obj;
             var rect = Rect();
