@@ -215,7 +215,8 @@ internal sealed class RootIndex
         public bool IsDirectory => (Attr & FileAttributes.Directory) != 0;
     }
 
-    public static List<Ent> List(string abs)
+    /// partial: what was read before a failure will do; else a failure gives null.
+    public static List<Ent>? List(string abs, bool partial = true)
     {
         var result = new List<Ent>();
         try
@@ -231,7 +232,7 @@ internal sealed class RootIndex
                 result.Add(e);
             }
         }
-        catch { /* unreadable, offline, or raced away */ }
+        catch { if (!partial) return null; /* unreadable, offline, or raced away */ }
         return result;
     }
 
@@ -328,7 +329,8 @@ internal sealed class RootIndex
                                   d.IndexOf('\\', inside.Length) < 0),
             StringComparer.OrdinalIgnoreCase);
 
-        foreach (Ent e in List(abs))
+        if (List(abs, false) is not { } listed) return;     // not read whole: what is known stays until the next look
+        foreach (Ent e in listed)
         {
             bool folder = e.IsDirectory && !Formats.IsPackage(e.Name);
             string sub = rel.Length == 0 ? e.Name : rel + "\\" + e.Name;
