@@ -418,6 +418,9 @@ internal sealed class RootIndex
                 if (parent < 0 || parent >= idx.Dirs.Count) return null;
                 idx.AddEntry(name, parent, (kind & FDir) != 0, size, m, b, a);
             }
+            // A deleted folder keeps its row (entries point into Dirs by position), not its id.
+            var alive = new HashSet<string>(Enumerable.Range(0, idx.Count).Where(idx.IsDir).Select(idx.RelPath), StringComparer.OrdinalIgnoreCase);
+            foreach (string d in idx.Dirs) if (d.Length > 0 && !alive.Contains(d)) idx.DirId.Remove(d);
             return idx;
         }
         catch { return null; }
