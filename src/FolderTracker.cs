@@ -103,9 +103,9 @@ internal static class FolderTracker
     }
 
     /// <summary>A genuine visit. Repeats of the same folder within five minutes count as one.</summary>
-    public static void Record(string path0, double? at = null)
+    public static void Record(string folder, double? at = null)
     {
-        var path = path0.Length > 3 ? path0.TrimEnd('\\') : path0;
+        var path = folder.Length > 3 ? folder.TrimEnd('\\') : folder;
         if (!WorthKeeping(path)) return;
         var now = at ?? Now;
         var last = _visits.FindLastIndex(v => string.Equals(v.Path, path, StringComparison.OrdinalIgnoreCase));

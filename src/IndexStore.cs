@@ -587,11 +587,11 @@ internal static class IndexStore
             };
         }
         catch { return null; }       // offline, ACL, path since gone: checked again next time we rescan
-        Action<string> qa = full =>
+        Action<string> onChange = full =>
         {
-            var hasParent = Path.GetDirectoryName(full) ?? root;
-            Enqueue(root, hasParent, false);
-            if (!deep && Same(hasParent, root) && Directory.Exists(full))
+            var parent = Path.GetDirectoryName(full) ?? root;
+            Enqueue(root, parent, false);
+            if (!deep && Same(parent, root) && Directory.Exists(full))
             {
                 Post(() =>
                 {
@@ -604,10 +604,10 @@ internal static class IndexStore
                 });
             }
         };
-        w.Created += (_, e) => qa(e.FullPath);
-        w.Deleted += (_, e) => qa(e.FullPath);
-        w.Changed += (_, e) => qa(e.FullPath);
-        w.Renamed += (_, e) => { qa(e.OldFullPath); qa(e.FullPath); };
+        w.Created += (_, e) => onChange(e.FullPath);
+        w.Deleted += (_, e) => onChange(e.FullPath);
+        w.Changed += (_, e) => onChange(e.FullPath);
+        w.Renamed += (_, e) => { onChange(e.OldFullPath); onChange(e.FullPath); };
         w.Error += (_, _) => Enqueue(root, root, true);            // buffer overflow: the whole root is looked at again
         try { w.EnableRaisingEvents = true; } catch { }
         return w;

@@ -80,7 +80,7 @@ internal sealed class PreviewHost : Control
     /// along the Initialize chain.
     public bool Open(string path)
     {
-        Close2();
+        Close();
         if (HandlerFor(path) is not { } clsid) return false;
 
         try
@@ -115,7 +115,7 @@ internal sealed class PreviewHost : Control
         }
         catch
         {
-            Close2();
+            Close();
             return false;
         }
     }
@@ -132,7 +132,7 @@ internal sealed class PreviewHost : Control
         }
     }
 
-    public void Close2()
+    public void Close()
     {
         if (_handler is not null)
         {
@@ -149,7 +149,7 @@ internal sealed class PreviewHost : Control
 
     protected override void Dispose(bool disposing)
     {
-        Close2();
+        Close();
         base.Dispose(disposing);
     }
 }

@@ -59,7 +59,7 @@ sealed class QuickLook : Form
     {
         _path = path;
         Text = Path.GetFileName(path);
-        _host.Close2();
+        _host.Close();
         _img?.Dispose();
         _img = null;
 
@@ -118,7 +118,7 @@ sealed class QuickLook : Form
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        _host.Close2();
+        _host.Close();
         _img?.Dispose();
         base.OnFormClosed(e);
     }

@@ -75,15 +75,15 @@ internal static class Search
             RootFilter? pick = null;
             if (req.Roots is not null)
             {
-                if (!req.Roots.TryGetValue(r.Path, out var pick0)) continue;      // this root isn't picked
-                if (!pick0.All)
+                if (!req.Roots.TryGetValue(r.Path, out var filter)) continue;      // this root isn't picked
+                if (!filter.All)
                 {
-                    pick = pick0;
+                    pick = filter;
                     allowed = System.Linq.Enumerable.Select(r.Dirs, d =>
                     {
-                        if (d.Length == 0) return !pick0.Keep;
+                        if (d.Length == 0) return !filter.Keep;
                         int s = d.IndexOf('\\');
-                        return pick0.Names.Contains(s >= 0 ? d.Substring(0, s) : d) == pick0.Keep;
+                        return filter.Names.Contains(s >= 0 ? d.Substring(0, s) : d) == filter.Keep;
                     }).ToArray();
                 }
             }
@@ -214,7 +214,7 @@ internal static class Search
                 (logoChip && !r.IsLogo(h.I)) || (recentChip && h.Recent == 0) ||
                 (tagMask != 0 && (r.Tags[h.I] & tagMask) == 0)) continue;
             if (h.Recent > 0) recent.Add(u);    // any recency — no participation cutoff
-            else (byCat.TryGetValue(c, out List<int>? tr2) ? tr2 : (byCat[c] = [])).Add(u);
+            else (byCat.TryGetValue(c, out List<int>? list) ? list : (byCat[c] = [])).Add(u);
         }
 
         // clock skew tolerance: dates more than two days in the future sort as undated

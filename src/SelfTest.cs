@@ -116,13 +116,13 @@ static class SelfTest
         System.IO.File.SetAttributes( System.IO.Path.Combine( studio, "desktop.ini" ), System.IO.FileAttributes.Hidden | System.IO.FileAttributes.System );
 
         // 1. Scan (foreground, the same code the settings window uses)
-        var root1 = new RootIndex( root );
-        var idx = RootIndex.Scan( root1 );
+        var shape = new RootIndex( root );
+        var idx = RootIndex.Scan( shape );
         Check( idx.AliveCount >= 20, $"scan found {idx.AliveCount} items" );
         Check( !idx.Names.Contains( "~$Locked.docx" ) && !idx.Names.Contains( "desktop.ini" ), "Office lock files and hidden system files left out" );
 
         // 2. Save + reload
-        var loaded = RootIndex.Decode( idx.Encode(), root1 );
+        var loaded = RootIndex.Decode( idx.Encode(), shape );
         Check( loaded?.AliveCount == idx.AliveCount, "index saves and reloads", $"{loaded?.AliveCount} vs {idx.AliveCount}" );
 
         // 3. Start the real store, find it
