@@ -4,18 +4,18 @@ namespace TellaRex;
 
 static class Dates
 {
-    static System.Globalization.CultureInfo Culture => L.Ar ? ArCulture : System.Globalization.CultureInfo.CurrentCulture;
+    static CultureInfo Culture => L.Ar ? ArCulture : CultureInfo.CurrentCulture;
 
     // One shared Arabic culture with a Gregorian calendar and European digits.
-    static readonly System.Globalization.CultureInfo ArCulture = MakeAr();
-    static System.Globalization.CultureInfo MakeAr()
+    static readonly CultureInfo ArCulture = MakeAr();
+    static CultureInfo MakeAr()
     {
-        try { var c = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.GetCultureInfo( "ar-AE" ).Clone();
-              c.DateTimeFormat.Calendar = new System.Globalization.GregorianCalendar();
+        try { var c = (CultureInfo)CultureInfo.GetCultureInfo( "ar-AE" ).Clone();
+              c.DateTimeFormat.Calendar = new GregorianCalendar();
               c.NumberFormat.NativeDigits = new[] { "0","1","2","3","4","5","6","7","8","9" };
-              c.NumberFormat.DigitSubstitution = System.Globalization.DigitShapes.None;
+              c.NumberFormat.DigitSubstitution = DigitShapes.None;
               return c; }
-        catch { return System.Globalization.CultureInfo.InvariantCulture; } // hosts without the Arabic culture
+        catch { return CultureInfo.InvariantCulture; } // hosts without the Arabic culture
     }
 
     // Unix time → local time
@@ -53,7 +53,7 @@ static class Dates
     {   var u = L.Ar ? new[] { "بايت", "ك.ب", "م.ب", "غ.ب", "ت.ب" } : new[] { "bytes", "KB", "MB", "GB", "TB" };
         double v = n; int i = 0;
         while( v >= 1000 && i < u.Length - 1 ) { v /= 1000; i++; }
-        var num = i == 0 ? n.ToString( "N0", System.Globalization.CultureInfo.InvariantCulture ) : v.ToString( v < 10 ? "0.#" : "0", System.Globalization.CultureInfo.InvariantCulture );
+        var num = i == 0 ? n.ToString( "N0", CultureInfo.InvariantCulture ) : v.ToString( v < 10 ? "0.#" : "0", CultureInfo.InvariantCulture );
         return L.Digits( num + " " + u[i] );
     }
 }

@@ -59,8 +59,8 @@ internal static class Search
         var q = req.Query;
 
         var hits = new List<Hit>(4096);
-        var recentP = Enumerable.ToList(req.FolderScores.Where(kv => kv.Value.Item2 >= RecentFloor)
-                                                        .Select(kv => (kv.Key, kv.Value.Item2)));
+        var recentP = req.FolderScores.Where(kv => kv.Value.Item2 >= RecentFloor)
+                                      .Select(kv => (kv.Key, kv.Value.Item2)).ToList();
         var catChip = new HashSet<Category>(req.Chips.Where(c => c.Kind == ChipKind.Cat).Select(c => c.Category));
         bool logoChip = req.Chips.Contains(Chip.Logos), recentChip = req.Chips.Contains(Chip.Recent);
         byte tagMask = 0;
@@ -79,7 +79,7 @@ internal static class Search
                 if (!filter.All)
                 {
                     pick = filter;
-                    allowed = System.Linq.Enumerable.Select(r.Dirs, d =>
+                    allowed = r.Dirs.Select(d =>
                     {
                         if (d.Length == 0) return !filter.Keep;
                         int s = d.IndexOf('\\');
@@ -98,7 +98,7 @@ internal static class Search
                     var rel = sc.Length == root.Length ? "" : sc[(root.Length + 1)..];
                     if (rel.Length > 0)      // keep this root's subtree rows only; its root-level entries lie outside
                     {
-                        allowed = Enumerable.Select(r.Dirs, d =>
+                        allowed = r.Dirs.Select(d =>
                             string.Equals(d, rel, StringComparison.OrdinalIgnoreCase) || d.StartsWith(rel + '\\', StringComparison.OrdinalIgnoreCase)).ToArray();
                         pick = null;
                     }
@@ -227,7 +227,7 @@ internal static class Search
             recent.Sort(ByRecent);
             sections.Add(new ResultSection { Cat = null, Items = Build(recent.Take(expanded ? expandCap : 8)), Total = recent.Count });
         }
-        var order = Search.SectionOrder(q.LogoWord | logoChip, browse).ToList();
+        var order = SectionOrder(q.LogoWord | logoChip, browse).ToList();
         // A tag chip that owns categories lights those sections first.
         var ownCats = Tags.All.Where(a => (tagMask & Tags.Bit(a)) != 0).SelectMany(a => Tags.OwnCategories(a)).ToList();
         if (ownCats.Count > 0)
