@@ -4,7 +4,7 @@ internal static class Apps
 {
     public static RootIndex Scan()
     {
-        var root = new RootIndex("shell:AppsFolder") { IsApps = true, Ids = new List<string>() };
+        var root = new RootIndex(IndexStore.AppsPath) { IsApps = true, Ids = new List<string>() };
         var di = root.AddDir("");
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -14,7 +14,7 @@ internal static class Apps
             if (t != null)
             {
                 dynamic? shell = Activator.CreateInstance(t);
-                dynamic? folder = shell?.NameSpace("shell:AppsFolder");
+                dynamic? folder = shell?.NameSpace(IndexStore.AppsPath);
                 dynamic? items = folder?.Items();
                 if (items != null)
                 {

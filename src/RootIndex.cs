@@ -96,7 +96,7 @@ internal sealed class RootIndex
     }
 
     public string FullPath(int i) =>
-        IsApps && Ids != null ? "shell:AppsFolder\\" + Ids[i] : Absolute(RelPath(i));
+        IsApps && Ids != null ? IndexStore.AppsPath + "\\" + Ids[i] : Absolute(RelPath(i));
 
     public int AddDir(string rel)
     {
