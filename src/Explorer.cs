@@ -4,11 +4,11 @@ using System.Text;
 namespace TellaRex;
 
 /// <summary>
-/// Controla o proprio Explorador do Windows pela API do ShellWindows, num
-/// unico thread dedicado. O shell e COM com apartamento, e STA e uma regra
-/// do proprio Windows: se outro trabalho usar o mesmo thread, a chamada so
-/// volta varios minutos depois. Por isso tudo parte daqui e volta por uma
-/// fila ao thread de interface.
+/// Drives File Explorer itself through the ShellWindows API, on one
+/// dedicated thread. The shell is apartment-threaded COM, and STA is a rule
+/// of Windows itself: if other work uses the same thread, a call only comes
+/// back several minutes later. So everything starts here and comes back to
+/// the UI thread through a queue.
 /// </summary>
 internal static class Explorer
 {
@@ -37,7 +37,7 @@ internal static class Explorer
         _thread.Start();
     }
 
-    /// <summary>Entrega um resultado ao thread de interface.</summary>
+    /// <summary>Hands a result to the UI thread.</summary>
     private static void Post(Action a)
     {
         try { if (_ui is { IsDisposed: false, IsHandleCreated: true }) _ui.BeginInvoke(a); } catch { }
@@ -57,7 +57,7 @@ internal static class Explorer
         return t == null ? null : Activator.CreateInstance(t);
     }
 
-    /// <summary>Janela do Explorer cujo HWND bate com a procurada.</summary>
+    /// <summary>The Explorer window whose HWND is the one sought.</summary>
     private static dynamic? WindowFor(dynamic shell, nint hwnd)
     {
         foreach (var w in shell.Windows())
@@ -73,13 +73,13 @@ internal static class Explorer
         return null;
     }
 
-    /// <summary>Caminho da pasta aberta na janela.</summary>
+    /// <summary>The path of the folder open in the window.</summary>
     private static string? FolderOf(dynamic w)
     {
         string? p = null;
         try { p = (string)w.Document.Folder.Self.Path; } catch { }
-        // Em pastas virtuais (este Computador, pastas do arquivo) o Path nao
-        // e um caminho: "::{...}" ou vem vazio.
+        // In virtual folders (This PC, folders inside an archive) Path is
+        // not a path: it is "::{...}" or empty.
         if (string.IsNullOrEmpty(p) || p.StartsWith("::"))
         {
             try
@@ -95,7 +95,7 @@ internal static class Explorer
         return p.Length > 3 ? p.TrimEnd('\\') : p;
     }
 
-    /// <summary>Pasta aberta na janela da frente (ou null se nao for Explorer).</summary>
+    /// <summary>The folder open in the front window (or null if it is not Explorer).</summary>
     public static void FrontFolder(nint hwnd, Action<string?> done)
     {
         Jobs.Add(() =>
@@ -115,11 +115,11 @@ internal static class Explorer
 
     private static void Front(nint hwnd)
     {
-        if (IsIconic(hwnd)) ShowWindow(hwnd, 9); // restaurar
+        if (IsIconic(hwnd)) ShowWindow(hwnd, 9); // restore
         SetForegroundWindow(hwnd);
     }
 
-    /// <summary>Leva a janela do Explorer a pasta da busca.</summary>
+    /// <summary>Takes the Explorer window to the folder of the search.</summary>
     public static void Go(string path, nint hwnd)
     {
         if (hwnd == 0 || !IsWindow(hwnd))
@@ -141,7 +141,7 @@ internal static class Explorer
         });
     }
 
-    /// <summary>Abre um Explorer em uma pasta.</summary>
+    /// <summary>Opens an Explorer window on a folder.</summary>
     public static void NewWindow(string path)
     {
         try
@@ -152,7 +152,7 @@ internal static class Explorer
         catch { }
     }
 
-    /// <summary>Mostra o alvo selecionado. Sem Explorer aberto, um novo janela.</summary>
+    /// <summary>Shows the target selected. With no Explorer open, in a new window.</summary>
     public static void Reveal(string path, nint hwnd)
     {
         if (hwnd == 0 || !IsWindow(hwnd))
@@ -171,7 +171,7 @@ internal static class Explorer
                 {
                     string folder = System.IO.Path.GetDirectoryName(path) ?? path;
                     w.Navigate2(folder);
-                    // Espera a janela carregar a pasta antes de selecionar.
+                    // Waits for the window to load the folder before selecting.
                     for (int i = 0; i < 40; i++)
                     {
                         System.Threading.Thread.Sleep(50);
@@ -198,7 +198,7 @@ internal static class Explorer
         catch { }
     }
 
-    /// <summary>Alvo real de atalhos .lnk, por COM (WScript.Shell TargetPath).</summary>
+    /// <summary>The real targets of .lnk shortcuts, through COM (WScript.Shell TargetPath).</summary>
     public static void Targets(List<string> links, Action<List<(string link, string? target)>> done)
     {
         Jobs.Add(() =>
